@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ServiceModel;
-using Belrabex.Utilities.Licensing;
-using Belrabex.Utilities.Localization;
+using Csis.Utilities.Licensing;
+using Csis.Utilities.Localization;
 
 namespace Agent.ServiceCore.Configuration
 {

@@ -1,4 +1,4 @@
-using BELRABEX.DownloadManager.Lib.FileDownloads;
+using CSIS.DownloadManager.Lib.FileDownloads;
 using System.ServiceModel;
 
 namespace Agent.ServiceCore.Downloading

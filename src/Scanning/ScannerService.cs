@@ -6,8 +6,6 @@ using System.Reflection;
 using Agent.Core.Helpers;
 using Agent.Core.Scanning;
 
-using BELRABEX.Utilities.Logging;
-
 using log4net;
 
 namespace Agent.ServiceCore.Scanning

@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.ServiceModel;
+using log4net;
+using log4net.Config;
+
+namespace Agent.ServiceCore
+{
+    /// <summary>
+    /// The start: hosts each service on the endpoint that App.config gives it.
+    /// </summary>
+    public static class Program
+    {
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        private static readonly Type[] ServiceTypes =
+        {
+            typeof(BlackBoardService.BlackBoardService),
+            typeof(KeepAlive.KeepAliveService),
+            typeof(Test.TestConnectionService)
+        };
+
+        /// <summary>
+        /// Opens a host for every service and logs its endpoints.
+        /// </summary>
+        public static List<ServiceHost> OpenHosts()
+        {
+            var hosts = new List<ServiceHost>();
+            foreach (var type in ServiceTypes)
+            {
+                var host = new ServiceHost(type);
+                host.Description.Behaviors.Add(new SessionCallbackChannel());
+                host.Open();
+                foreach (var endpoint in host.Description.Endpoints)
+                {
+                    Log.Info(type.Name + " listens on " + endpoint.Address);
+                }
+                hosts.Add(host);
+            }
+            return hosts;
+        }
+
+        /// <summary>
+        /// Closes the hosts; a host that fails to close is aborted.
+        /// </summary>
+        public static void CloseHosts(IEnumerable<ServiceHost> hosts)
+        {
+            foreach (var host in hosts)
+            {
+                try
+                {
+                    host.Close();
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Closing " + host.Description.Name + " failed", ex);
+                    host.Abort();
+                }
+            }
+            Log.Info("All hosts closed");
+        }
+
+        public static void Main()
+        {
+            XmlConfigurator.Configure();
+            var hosts = OpenHosts();
+            Console.WriteLine("Press Enter to stop the service.");
+            Console.ReadLine();
+            CloseHosts(hosts);
+        }
+    }
+}
