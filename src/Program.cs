@@ -17,7 +17,9 @@ namespace Agent.ServiceCore
         private static readonly Type[] ServiceTypes =
         {
             typeof(BlackBoardService.BlackBoardService),
+            typeof(Configuration.ConfigService),
             typeof(KeepAlive.KeepAliveService),
+            typeof(Logging.LoggingService),
             typeof(Test.TestConnectionService)
         };
 
