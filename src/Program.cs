@@ -18,8 +18,10 @@ namespace Agent.ServiceCore
         {
             typeof(BlackBoardService.BlackBoardService),
             typeof(Configuration.ConfigService),
+            typeof(Downloading.DownloaderService),
             typeof(KeepAlive.KeepAliveService),
             typeof(Logging.LoggingService),
+            typeof(RemovalTools.RemovalToolService),
             typeof(Test.TestConnectionService)
         };
 

@@ -24,6 +24,8 @@ namespace Agent.Service.Tests
 
         public Hosts()
         {
+            BuildTool("-define:REMOVAL_TOOL", "removal-tool.exe");
+            BuildTool("", "installer.exe");
             StartServer("-m http.server 8750 --bind 127.0.0.1 --directory " + Path.Combine(Stubs, "update-server"), 8750);
             StartServer(Path.Combine(Stubs, "proxy", "proxy.py") + " 8751 " + ProxyUser + " " + ProxyPassword, 8751);
             Open = Program.OpenHosts();
@@ -79,6 +81,14 @@ namespace Agent.Service.Tests
                 }
             }
             throw new ArgumentException(contract.FullName);
+        }
+
+        private static void BuildTool(string define, string name)
+        {
+            var source = Path.Combine(Stubs, "tools", "Tool.cs");
+            var mcs = Process.Start(new ProcessStartInfo("mcs", define + " -out:" + Path.Combine(Stubs, "update-server", name) + " " + source) { UseShellExecute = false });
+            mcs.WaitForExit();
+            Assert.Equal(0, mcs.ExitCode);
         }
 
         private void StartServer(string arguments, int port)

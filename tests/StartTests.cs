@@ -1,3 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Agent.Core.Downloading;
+using Agent.ServiceCore.Downloading;
 using Agent.ServiceCore.KeepAlive;
 using Agent.ServiceCore.Test;
 using Xunit;
@@ -30,15 +35,27 @@ namespace Agent.Service.Tests
         }
 
         [Fact]
-        public void ClearanceForFirstClientAndClosingTheHostsKillsIt()
+        public void ClosingTheHostsKillsTheClearedClientAndStopsDownloads()
         {
             var first = new KeepAliveTests.Client();
             Assert.True(Hosts.Connect<IKeepAliveService>(first).GetClearance());
             Assert.False(Hosts.Connect<IKeepAliveService>(new KeepAliveTests.Client()).GetClearance());
 
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var downloader = Hosts.Connect<IDownloaderService>(new DownloadTests.Client());
+            downloader.InitialiseConnection();
+            downloader.GetDownloadCountByContext("ShutdownTests");
+            var hanging = DownloadManagerService.AddJob("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/never.bin", "ShutdownTests");
+            var stopped = new ManualResetEvent(false);
+            hanging.OnError += job => stopped.Set();
+            hanging.Start();
+
             hosts.Close();
             hosts.Reopen();
             first.WaitFor("OnKilled");
+            Assert.True(stopped.WaitOne(10000));
+            silent.Stop();
         }
     }
 }

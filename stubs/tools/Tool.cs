@@ -1,0 +1,17 @@
+// Stand-in for the programs the download sources serve: removal tools and installers, which this
+// machine can't run. Built from this source by the tests (see README), never committed as a binary.
+// A removal tool (built with -define:REMOVAL_TOOL) exits with 3, the count of threats it removed;
+// an installer exits with 0, or with 1 when its arguments hold /fail.
+using System;
+
+public static class Tool
+{
+    public static int Main(string[] args)
+    {
+#if REMOVAL_TOOL
+        return 3;
+#else
+        return Array.IndexOf(args, "/fail") >= 0 ? 1 : 0;
+#endif
+    }
+}
