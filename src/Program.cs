@@ -22,7 +22,8 @@ namespace Agent.ServiceCore
             typeof(KeepAlive.KeepAliveService),
             typeof(Logging.LoggingService),
             typeof(RemovalTools.RemovalToolService),
-            typeof(Test.TestConnectionService)
+            typeof(Test.TestConnectionService),
+            typeof(Updating.UpdaterService)
         };
 
         /// <summary>

@@ -26,6 +26,7 @@ namespace Agent.Service.Tests
         {
             BuildTool("-define:REMOVAL_TOOL", "removal-tool.exe");
             BuildTool("", "installer.exe");
+            BuildTool("", "agent-setup.exe");
             StartServer("-m http.server 8750 --bind 127.0.0.1 --directory " + Path.Combine(Stubs, "update-server"), 8750);
             StartServer(Path.Combine(Stubs, "proxy", "proxy.py") + " 8751 " + ProxyUser + " " + ProxyPassword, 8751);
             Open = Program.OpenHosts();

@@ -56,7 +56,7 @@ namespace Agent.ServiceCore.Updating
                     UpdateWorker.Instance.OnUpdateException += callback.OnUpdateException;
                     UpdateWorker.Instance.OnUpdateStarted += callback.OnUpdateStarted;
                     UpdateWorker.Instance.OnUpdateDownloaded += callback.OnUpdateDownloaded;
-                    UpdateWorker.Instance.OnUpdateDownloaded += callback.OnUpdateDownloaded;
+                    UpdateWorker.Instance.OnUpdateDownloadError += callback.OnUpdateDownloadError;
                     UpdateWorker.Instance.OnBloomFilterUpdated += callback.OnBloomFilterUpdated;
 
                     callbacks.Add(callback);
@@ -90,6 +90,7 @@ namespace Agent.ServiceCore.Updating
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartUpdate()
         {
+            UpdateWorker.Instance.StartUpdate();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -133,7 +134,7 @@ namespace Agent.ServiceCore.Updating
                     UpdateWorker.Instance.OnUpdateException -= callback.OnUpdateException;
                     UpdateWorker.Instance.OnUpdateStarted -= callback.OnUpdateStarted;
                     UpdateWorker.Instance.OnUpdateDownloaded -= callback.OnUpdateDownloaded;
-                    UpdateWorker.Instance.OnUpdateDownloaded -= callback.OnUpdateDownloaded;
+                    UpdateWorker.Instance.OnUpdateDownloadError -= callback.OnUpdateDownloadError;
                     UpdateWorker.Instance.OnBloomFilterUpdated -= callback.OnBloomFilterUpdated;
 
                     callbacks.Remove(callback);
