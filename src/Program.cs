@@ -21,7 +21,10 @@ namespace Agent.ServiceCore
             typeof(Downloading.DownloaderService),
             typeof(KeepAlive.KeepAliveService),
             typeof(Logging.LoggingService),
+            typeof(Monitoring.SysMonService),
+            typeof(Patching.PatcherService),
             typeof(RemovalTools.RemovalToolService),
+            typeof(Scanning.ScannerService),
             typeof(Test.TestConnectionService),
             typeof(Updating.UpdaterService)
         };

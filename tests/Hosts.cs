@@ -9,6 +9,7 @@ using System.Threading;
 using Agent.ServiceCore;
 using Xunit;
 
+
 namespace Agent.Service.Tests
 {
     /// <summary>
@@ -19,6 +20,8 @@ namespace Agent.Service.Tests
         public const string ProxyUser = "agent";
         public const string ProxyPassword = "secret";
         public static readonly string Stubs = FindStubs();
+
+        private static readonly List<ICommunicationObject> Clients = new List<ICommunicationObject>();
 
         private readonly List<Process> servers = new List<Process>();
 
@@ -63,9 +66,20 @@ namespace Agent.Service.Tests
         {
             var address = string.Format("net.tcp://localhost:{0}/{1}", Port(typeof(T)), typeof(T).Name.Substring(1).Replace("Service", ""));
             var binding = new NetTcpBinding(SecurityMode.None);
-            return callback == null
+            var channel = callback == null
                 ? new ChannelFactory<T>(binding, address).CreateChannel()
                 : new DuplexChannelFactory<T>(new InstanceContext(callback), binding, address).CreateChannel();
+            Clients.Add((ICommunicationObject)channel);
+            return channel;
+        }
+
+        /// <summary>
+        /// Drops the clients connected so far, as an ended UI does.
+        /// </summary>
+        public static void AbortClients()
+        {
+            Clients.ForEach(c => c.Abort());
+            Clients.Clear();
         }
 
         private static int Port(Type contract)
