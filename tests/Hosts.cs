@@ -9,7 +9,6 @@ using System.Threading;
 using Agent.ServiceCore;
 using Xunit;
 
-
 namespace Agent.Service.Tests
 {
     /// <summary>
@@ -64,7 +63,7 @@ namespace Agent.Service.Tests
         /// </summary>
         public static T Connect<T>(object callback)
         {
-            var address = string.Format("net.tcp://localhost:{0}/{1}", Port(typeof(T)), typeof(T).Name.Substring(1).Replace("Service", ""));
+            var address = new EndpointAddress(Address(typeof(T)));
             var binding = new NetTcpBinding(SecurityMode.None);
             var channel = callback == null
                 ? new ChannelFactory<T>(binding, address).CreateChannel()
@@ -82,7 +81,7 @@ namespace Agent.Service.Tests
             Clients.Clear();
         }
 
-        private static int Port(Type contract)
+        private static Uri Address(Type contract)
         {
             var config = (System.ServiceModel.Configuration.ServicesSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/services");
             foreach (System.ServiceModel.Configuration.ServiceElement service in config.Services)
@@ -91,7 +90,7 @@ namespace Agent.Service.Tests
                 {
                     if (endpoint.Contract == contract.FullName)
                     {
-                        return endpoint.Address.Port;
+                        return endpoint.Address;
                     }
                 }
             }
