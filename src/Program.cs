@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.ServiceModel;
+using System.Threading;
 using log4net;
 using log4net.Config;
 
@@ -34,11 +35,16 @@ namespace Agent.ServiceCore
         /// </summary>
         public static List<ServiceHost> OpenHosts()
         {
+            // Each host's listener and sessions hold pool threads, and the pool grows slowly: start it large enough.
+            ThreadPool.SetMinThreads(ServiceTypes.Length * 4, ServiceTypes.Length * 4);
             var hosts = new List<ServiceHost>();
             foreach (var type in ServiceTypes)
             {
                 var host = new ServiceHost(type);
-                host.Description.Behaviors.Add(new SessionCallbackChannel());
+                if (Type.GetType("Mono.Runtime") != null)
+                {
+                    host.Description.Behaviors.Add(new SessionCallbackChannel());
+                }
                 host.Open();
                 foreach (var endpoint in host.Description.Endpoints)
                 {
