@@ -29,10 +29,18 @@ namespace Agent.Service.Tests
                 Assert.Equal(new List<ProxyStatus> { ProxyStatus.NOPROXY }, direct.GetProxyDiagnostic());
 
                 WebRequest.DefaultWebProxy = new ExplicitWebProxy("127.0.0.1", 8751);
-                var proxied = Hosts.Connect<IKeepAliveService>(new Client());
-                Assert.Equal(new List<ProxyStatus> { ProxyStatus.CREDENTIALSREQUIRED, ProxyStatus.CANBYPASS }, proxied.GetProxyDiagnostic());
+                IKeepAliveService proxied = null;
+                // Each session probes anew; a probe's response left open would hold a connection.
+                for (var session = 0; session < 3; session++)
+                {
+                    proxied = Hosts.Connect<IKeepAliveService>(new Client());
+                    Assert.Equal(new List<ProxyStatus> { ProxyStatus.CREDENTIALSREQUIRED, ProxyStatus.CANBYPASS }, proxied.GetProxyDiagnostic());
+                }
+                Assert.False(proxied.SetProxy("127.0.0.1", "", Hosts.ProxyUser, Hosts.ProxyPassword));
                 Assert.False(proxied.SetProxy("127.0.0.1", "8751", Hosts.ProxyUser, "wrong"));
                 Assert.True(proxied.SetProxy("127.0.0.1", "8751", Hosts.ProxyUser, Hosts.ProxyPassword));
+                Assert.True(proxied.SetProxy("127.0.0.1", "8751", Hosts.ProxyUser, Hosts.ProxyPassword));
+                Assert.False(proxied.SetProxy("127.0.0.1", "8751", Hosts.ProxyUser, "wrong"));
             }
             finally
             {

@@ -221,9 +221,11 @@ namespace Agent.ServiceCore.BlackBoardService {
         /// </summary>
         /// <param name="idToken">Token</param>
         void IBlackBoardService.Unsubscribe(Guid idToken) {
-            // An unknown token throws KeyNotFoundException. Both mappings are kept here and are
-            // cleared only by RemoveClient when the channel closes or faults.
-            bl.Unsubscribe(IdToUnsubscribeKeys[idToken]);
+            // An unknown token throws KeyNotFoundException. The key leaves the channel's list, so
+            // RemoveClient does not release it again; the token stays, so a repeat still succeeds.
+            var key = IdToUnsubscribeKeys[idToken];
+            bl.Unsubscribe(key);
+            clientsToUnsubscribers[GetCallbackChannel()].Remove(key);
         }
 
         #endregion

@@ -25,9 +25,11 @@ namespace Agent.ServiceCore.Downloading
             _connectedClients = new List<IDownloaderServiceCallback>();
 
             //attach delegates to Operation Context
+            // The handlers are static, so removing them first keeps one of each on the host
+            // however many session instances are created.
+            OperationContext.Current.Host.Closing -= Host_Closing;
             OperationContext.Current.Host.Closing += Host_Closing;
-            // Every session instance adds its own handlers, so when the host closes or faults,
-            // ShutDown runs once per instance that was created.
+            OperationContext.Current.Host.Faulted -= Host_Faulted;
             OperationContext.Current.Host.Faulted += Host_Faulted;
         }
 
@@ -128,6 +130,7 @@ namespace Agent.ServiceCore.Downloading
                 if (_connectedClients.Contains(clientCallback))
                 {
                     _connectedClients.Remove(clientCallback);
+                    DownloadManagerService.UnsubscribeOnJobAddedMethod(OnJobAdded);
 
                     List<FileDownloadJob> existingJobs = DownloadManagerService.GetAllJobs();
 

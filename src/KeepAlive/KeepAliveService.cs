@@ -175,9 +175,14 @@ namespace Agent.ServiceCore.KeepAlive
                 }
                 else
                 {
-                    // Convert.ToInt32 gives 0 for a null port and throws FormatException or
-                    // OverflowException for text that is not a valid int.
-                    ProxyManager.AddNewProxySettings(new ProxySettings(host, Convert.ToInt32(port), AuthenticationType.BASIC,
+                    // A null port gives 0. Text that is not a valid int sets nothing and gives false.
+                    int portNumber;
+                    if (!int.TryParse(port ?? "0", out portNumber))
+                    {
+                        return false;
+                    }
+
+                    ProxyManager.AddNewProxySettings(new ProxySettings(host, portNumber, AuthenticationType.BASIC,
                                                                        new NetworkCredential(username, password)));
                 }
 

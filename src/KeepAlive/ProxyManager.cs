@@ -169,18 +169,19 @@ namespace Agent.ServiceCore.KeepAlive
                     }
                 }
 
-                client.GetResponse();
+                client.GetResponse().Close();
             }
             catch (WebException wex)
             {
                 // wex.Response is null when no response came back, for example on a timeout.
-                var errorResult = (HttpWebResponse) wex.Response;
-                
-                //only interested in a 407                
-                if (errorResult != null && errorResult.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)                        
+                using (var errorResult = (HttpWebResponse) wex.Response)
                 {
-                    //credentials are not valid
-                    result = false;
+                    //only interested in a 407                
+                    if (errorResult != null && errorResult.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)                        
+                    {
+                        //credentials are not valid
+                        result = false;
+                    }
                 }
             }
 
@@ -206,20 +207,21 @@ namespace Agent.ServiceCore.KeepAlive
             try
             {
                 //attempt a direct request
-                client.GetResponse();
+                client.GetResponse().Close();
                 // Any successful response means the proxy can be bypassed. Every WebException
                 // leaves the result false.
                 result = true;
             }
             catch (WebException wex)
             {
-                var errorResult = (HttpWebResponse)wex.Response;
-
-                //only interested in a 407                
-                if (errorResult != null && errorResult.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
+                using (var errorResult = (HttpWebResponse)wex.Response)
                 {
-                    //credentials are not valid
-                    result = false;
+                    //only interested in a 407                
+                    if (errorResult != null && errorResult.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
+                    {
+                        //credentials are not valid
+                        result = false;
+                    }
                 }
             }
 
@@ -250,19 +252,20 @@ namespace Agent.ServiceCore.KeepAlive
             try
             {
                 //attempt the request through the proxy
-                client.GetResponse();
+                client.GetResponse().Close();
 
                 // True only if the request completes. Any WebException leaves the result false.
                 result = true;
             }
             catch (WebException wex)
             {
-                var errorResult = (HttpWebResponse)wex.Response;
-
-                //only interested in a 407                
-                if (errorResult != null && errorResult.StatusCode != HttpStatusCode.ProxyAuthenticationRequired)
+                using (var errorResult = (HttpWebResponse)wex.Response)
                 {
-                    result = false;
+                    //only interested in a 407                
+                    if (errorResult != null && errorResult.StatusCode != HttpStatusCode.ProxyAuthenticationRequired)
+                    {
+                        result = false;
+                    }
                 }
             }
 

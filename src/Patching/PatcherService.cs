@@ -17,7 +17,9 @@ namespace Agent.ServiceCore.Patching
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private PatcherService()
         {
+            OperationContext.Current.Host.Closing -= Host_Closing;
             OperationContext.Current.Host.Closing += Host_Closing;
+            OperationContext.Current.Host.Faulted -= Host_Faulted;
             OperationContext.Current.Host.Faulted += Host_Faulted;
         }
 
@@ -81,14 +83,14 @@ namespace Agent.ServiceCore.Patching
 
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void Host_Closing(object sender, EventArgs e)
+        private static void Host_Closing(object sender, EventArgs e)
         {
             PatchWorker.Instance.StopProcessMonitoring();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void Host_Faulted(object sender, EventArgs e)
+        private static void Host_Faulted(object sender, EventArgs e)
         {
             PatchWorker.Instance.StopProcessMonitoring();
         }

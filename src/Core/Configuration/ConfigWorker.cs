@@ -66,8 +66,10 @@ namespace Agent.Core.Configuration
             }
             catch (WebException wex)
             {
-                var response = wex.Response as HttpWebResponse;
-                return response != null ? ((int)response.StatusCode).ToString() : wex.Status.ToString();
+                using (var response = wex.Response as HttpWebResponse)
+                {
+                    return response != null ? ((int)response.StatusCode).ToString() : wex.Status.ToString();
+                }
             }
         }
     }

@@ -50,6 +50,14 @@ namespace Agent.Core.Downloading
             }
         }
 
+        public static void UnsubscribeOnJobAddedMethod(Action<object> method)
+        {
+            lock (Jobs)
+            {
+                onJobAdded -= method;
+            }
+        }
+
         public static int GetDownloadCountByContext(string context)
         {
             lock (Jobs)
