@@ -28,7 +28,7 @@ namespace Agent.ServiceCore.BlackBoardService {
         /// <summary>
         /// Blackboard
         /// </summary>
-        private static readonly IBlackBoardBackend bl = BlackBoard.Instance;
+        private static readonly IBlackBoardBackend backend = BlackBoard.Instance;
 
         /// <summary>
         /// A dictionary that contains a key, value pair that links the connected clients to a list of unsubscribekeys
@@ -60,19 +60,19 @@ namespace Agent.ServiceCore.BlackBoardService {
         /// Initialises the connection add event listeners for when the client closes or the connection faults
         /// </summary>
         public void InitialiseConnection() {
-            var concurrentClient = GetCallbackChannel();
+            var currentClient = GetCallbackChannel();
             // A null channel or one already registered is skipped, so a repeated call neither
             // resets its subscription list nor attaches the close handlers twice.
-            if (concurrentClient != null && currentCallbacks.Contains(concurrentClient) == false) {
+            if (currentClient != null && currentCallbacks.Contains(currentClient) == false) {
                 lock (currentCallbacks) {
-                    currentCallbacks.Add(concurrentClient);
+                    currentCallbacks.Add(currentClient);
                     // The subscribe path indexes this dictionary directly, so a client must call
                     // InitialiseConnection before subscribing or it gets a KeyNotFoundException.
-                    clientsToUnsubscribers[concurrentClient] = new List<UnsubscribeKey>();
+                    clientsToUnsubscribers[currentClient] = new List<UnsubscribeKey>();
                 }
                 // Closed and Faulted both lead to cleanup, so a dropped client releases its
                 // subscriptions the same way as one that closes normally.
-                var communication = concurrentClient as ICommunicationObject;
+                var communication = currentClient as ICommunicationObject;
                 if (communication != null) {
                     communication.Closed += ClosedEventHandler;
                     communication.Faulted += ClosedEventHandler;
@@ -105,14 +105,11 @@ namespace Agent.ServiceCore.BlackBoardService {
                 // it is dropped.
                 if (clientsToUnsubscribers.ContainsKey(callback)) {
                     foreach (var key in clientsToUnsubscribers[callback]) {
-                        // The query runs at once inside AddRange, so it always compares against
-                        // this iteration's key.
-                        var tmpkey = key;
-                        bl.Unsubscribe(key);
+                        backend.Unsubscribe(key);
                         // Ids are collected first because removing from a Dictionary while
                         // enumerating it throws InvalidOperationException.
                         var toRemove = new List<Guid>();
-                        toRemove.AddRange(IdToUnsubscribeKeys.Where(kv => kv.Value.Equals(tmpkey)).Select(idToken => idToken.Key));
+                        toRemove.AddRange(IdToUnsubscribeKeys.Where(kv => kv.Value.Equals(key)).Select(idToken => idToken.Key));
                         foreach (var guid in toRemove) {
                             IdToUnsubscribeKeys.Remove(guid);
                         }
@@ -142,7 +139,7 @@ namespace Agent.ServiceCore.BlackBoardService {
         void IBlackBoardService.SetStringValue(BBKey bbkey, string value) {
             // Change notifications to subscribers come from the backend's SetValue, not from this
             // service.
-            bl.SetValue(bbkey, value);
+            backend.SetValue(bbkey, value);
         }
 
         /// <summary>
@@ -151,7 +148,7 @@ namespace Agent.ServiceCore.BlackBoardService {
         /// <param name="bbkey">The blackboard key</param>
         /// <param name="value">the value</param>
         void IBlackBoardService.SetBoolValue(BBKey bbkey, bool value) {
-            bl.SetValue(bbkey, value);
+            backend.SetValue(bbkey, value);
         }
 
         /// <summary>
@@ -160,7 +157,7 @@ namespace Agent.ServiceCore.BlackBoardService {
         /// <param name="bbkey">The blackboard key</param>
         /// <param name="value">the value</param>
         void IBlackBoardService.SetExceptionListValue(BBKey bbkey, ExceptionList value) {
-            bl.SetValue(bbkey, value);
+            backend.SetValue(bbkey, value);
         }
 
         /// <summary>
@@ -169,7 +166,7 @@ namespace Agent.ServiceCore.BlackBoardService {
         /// <param name="bbkey">The blackboard key</param>
         /// <param name="value">the value</param>
         void IBlackBoardService.SetTimeSpanValue(BBKey bbkey, TimeSpan value) {
-            bl.SetValue(bbkey, value);
+            backend.SetValue(bbkey, value);
         }
 
         /// <summary>
@@ -178,7 +175,7 @@ namespace Agent.ServiceCore.BlackBoardService {
         /// <param name="bbkey">The blackboard key</param>
         /// <param name="value">the value</param>
         void IBlackBoardService.SetIntValue(BBKey bbkey, int value) {
-            bl.SetValue(bbkey, value);
+            backend.SetValue(bbkey, value);
         }
 
         /// <summary>
@@ -187,7 +184,7 @@ namespace Agent.ServiceCore.BlackBoardService {
         /// <param name="bbkey">The blackboard key</param>
         /// <param name="value">the value</param>
         void IBlackBoardService.SetIPAddressValue(BBKey bbkey, IPAddress value) {
-            bl.SetValue(bbkey, value);
+            backend.SetValue(bbkey, value);
         }
         #endregion
 
@@ -202,7 +199,7 @@ namespace Agent.ServiceCore.BlackBoardService {
             // The channel is captured now because the subscription fires later, when
             // OperationContext.Current no longer refers to this call.
             var callback = GetCallbackChannel();
-            var key = bl.SubscribeWithUnsubscribe(bbkey, (BlackboardSubscriptionChanged<bool>)((ct, old, value) => {
+            var key = backend.SubscribeWithUnsubscribe(bbkey, (BlackboardSubscriptionChanged<bool>)((ct, old, value) => {
                 // Notifying on a separate task keeps a slow or dead client from blocking the
                 // backend. Failures are logged instead of being passed back to the setter.
                 var task = Task.Factory.StartNew(() => callback.BoolSubscriptionItemChanged(bbkey, idToken, ct, old, value));
@@ -211,7 +208,7 @@ namespace Agent.ServiceCore.BlackBoardService {
 
             // The key is filed under the channel, to be released on disconnect, and under the id
             // token, for Unsubscribe. Reusing a token overwrites its id mapping.
-            PutSubscribtionToList(idToken, key);
+            PutSubscriptionToList(idToken, key);
         }
 
         #endregion
@@ -224,7 +221,7 @@ namespace Agent.ServiceCore.BlackBoardService {
             // An unknown token throws KeyNotFoundException. The key leaves the channel's list, so
             // RemoveClient does not release it again; the token stays, so a repeat still succeeds.
             var key = IdToUnsubscribeKeys[idToken];
-            bl.Unsubscribe(key);
+            backend.Unsubscribe(key);
             clientsToUnsubscribers[GetCallbackChannel()].Remove(key);
         }
 
@@ -235,7 +232,7 @@ namespace Agent.ServiceCore.BlackBoardService {
         /// </summary>
         /// <param name="idToken">The id token</param>
         /// <param name="key">the unsubscribe key</param>
-        private void PutSubscribtionToList(Guid idToken, UnsubscribeKey key) {
+        private void PutSubscriptionToList(Guid idToken, UnsubscribeKey key) {
             var callback = GetCallbackChannel();
             // The list exists only after InitialiseConnection on the same channel.
             clientsToUnsubscribers[callback].Add(key);
