@@ -78,11 +78,11 @@ namespace Agent.ServiceCore.Downloading
 
             // When the channel closes or faults, the client is removed and unhooked from job
             // events, so jobs stop raising events on a dead channel.
-            var tmp = CurrentConnectedClient as ICommunicationObject;
-            if (tmp != null)
+            var channel = CurrentConnectedClient as ICommunicationObject;
+            if (channel != null)
             {
-                tmp.Closed += ServiceChannel_Closed;
-                tmp.Faulted += ServiceChannel_Faulted;
+                channel.Closed += ServiceChannel_Closed;
+                channel.Faulted += ServiceChannel_Faulted;
             }
 
             // Subscribing after the client is in the list means every later job reaches it through
@@ -107,19 +107,19 @@ namespace Agent.ServiceCore.Downloading
 
         void ServiceChannel_Faulted(object sender, EventArgs e)
         {
-            RemoveFaultedJobFromUIJobsList(sender);
+            RemoveClient(sender);
         }
 
         private void ServiceChannel_Closed(object sender, EventArgs e)
         {
-            RemoveFaultedJobFromUIJobsList(sender);
+            RemoveClient(sender);
         }
 
         /// <summary>
         /// Both Closed and Faulted arrive here. The Contains check makes the second call a no-op,
         /// so a channel that raises both events is unhooked only once.
         /// </summary>
-        private void RemoveFaultedJobFromUIJobsList(object sender)
+        private void RemoveClient(object sender)
         {
             // The sender is the callback channel itself, which also implements the callback
             // contract.
@@ -152,13 +152,13 @@ namespace Agent.ServiceCore.Downloading
         {
             lock (_connectedClients)
             {
-                var f = (FileDownloadJob)job;
+                var downloadJob = (FileDownloadJob)job;
 
                 foreach (IDownloaderServiceCallback client in _connectedClients)
                 {
-                    f.OnProgressChanged += client.OnDownloadProgressChanged;
-                    f.OnError += client.OnDownloadError;
-                    f.OnCompleted += client.OnDownloadCompleted;
+                    downloadJob.OnProgressChanged += client.OnDownloadProgressChanged;
+                    downloadJob.OnError += client.OnDownloadError;
+                    downloadJob.OnCompleted += client.OnDownloadCompleted;
                 }
             }
         }
