@@ -59,7 +59,7 @@ namespace Agent.ServiceCore.KeepAlive
 
         #region "Private Methods"
 
-        #region "Propeties Getters"
+        #region "Properties Getters"
 
         private static IKeepAliveServiceCallback CurrentConnectedClient
         {
@@ -201,37 +201,37 @@ namespace Agent.ServiceCore.KeepAlive
         /// <summary>
         /// Event fires when any communications channel is closed.
         /// </summary>
-        /// <param name="a"></param>
+        /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void ServiceChannel_Closed(object a, EventArgs e)
+        private void ServiceChannel_Closed(object sender, EventArgs e)
         {
             // A clean close releases the session and relaunches the console. A fault only releases
             // the session.
-            FinishServiceAndRestartAgent(a);
+            FinishServiceAndRestartAgent(sender);
             RestartAgent();
         }
 
         /// <summary>
         /// Event fires when any communications channel is faulted.
         /// </summary>
-        /// <param name="a"></param>
+        /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void ServiceChannel_Faulted(object a, EventArgs e)
+        private void ServiceChannel_Faulted(object sender, EventArgs e)
         {
-            FinishServiceAndRestartAgent(a);
+            FinishServiceAndRestartAgent(sender);
         }
 
         /// <summary>
         /// Common code that should be run on termination of any
         /// communication channel.
         /// </summary>
-        /// <param name="a"></param>
-        private void FinishServiceAndRestartAgent(object a)
+        /// <param name="sender"></param>
+        private void FinishServiceAndRestartAgent(object sender)
         {
             // Uses the currently logged-on name, not an identity taken from the closing channel.
             ClientSessionStorage.RemoveSession(CurrentUserName);
 
-            var clientCallback = (IKeepAliveServiceCallback)a;
+            var clientCallback = (IKeepAliveServiceCallback)sender;
 
             lock (_connectedClients)
             {
@@ -252,8 +252,7 @@ namespace Agent.ServiceCore.KeepAlive
             {
                 // A separate thread lets the channel event handler return without waiting for the
                 // process launch.
-                var th = new Thread(LaunchExternals);
-                th.Start();
+                new Thread(LaunchExternals).Start();
             }
         }
 
@@ -268,9 +267,9 @@ namespace Agent.ServiceCore.KeepAlive
         /// <summary>
         /// Signals the closure of all communication to UI.
         /// </summary>
-        /// <param name="a"></param>
+        /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Host_Closing(object a, EventArgs e)
+        private void Host_Closing(object sender, EventArgs e)
         {
             // This is cleared before notifying clients, so a Closed event raised during shutdown
             // does not relaunch the console.
@@ -291,9 +290,9 @@ namespace Agent.ServiceCore.KeepAlive
         /// <summary>
         /// Signals the unexpected closure of all communication to UI. 
         /// </summary>
-        /// <param name="a"></param>
+        /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void Host_Faulted(object a, EventArgs e)
+        private void Host_Faulted(object sender, EventArgs e)
         {
             _isAlive = false;
         }

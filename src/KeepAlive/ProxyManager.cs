@@ -39,10 +39,10 @@ namespace Agent.ServiceCore.KeepAlive
         {
             lock (ProxySettings)
             {
-                var s = new ProxySettings(host, port, authenticationType, networkCredential);
+                var settings = new ProxySettings(host, port, authenticationType, networkCredential);
                 // The indexer replaces an entry with the same host and port, where Dictionary.Add
                 // would throw.
-                ProxySettings[s.ID] = s;
+                ProxySettings[settings.ID] = settings;
             }
         }
 
