@@ -28,7 +28,7 @@ namespace Agent.ServiceCore.Logging
         /// <summary>
         /// Returns the current staticlogworker
         /// </summary>
-        private readonly Core.Logging.LogWorker _logWorker;
+        private readonly LogWorker _logWorker;
 
         /// <summary>
         /// Initialises the communication between the service
